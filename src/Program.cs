@@ -258,7 +258,7 @@ namespace ImageResizerTask
 						
 						// The copy keeps the original extension even when the format below
 						// differs, e.g. a PNG saved as "photo_me.jpg".
-						string newEntry = System.IO.Path.GetDirectoryName(args[i]) + "\\" + System.IO.Path.GetFileNameWithoutExtension(args[i]) + ssufix + System.IO.Path.GetExtension(args[i]);
+						string newEntry = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(args[i]), System.IO.Path.GetFileNameWithoutExtension(args[i]) + ssufix + System.IO.Path.GetExtension(args[i]));
 						
 						// JPEG is the fallback for any file type number outside 0 to 3.
 						System.Drawing.Imaging.ImageFormat format = System.Drawing.Imaging.ImageFormat.Jpeg;
