@@ -148,9 +148,10 @@ namespace ImageResizerTask
 				
 				for (int i=0;i<=args.GetUpperBound(0);i++)
 				{
+					System.Drawing.Image myIm = null;
+					Image img = null;
 					try
 					{
-						System.Drawing.Image myIm = null;
 						try
 						{
 							myIm = System.Drawing.Image.FromFile(args[i]);
@@ -254,7 +255,7 @@ namespace ImageResizerTask
 						if (rkey != null)
 							rkey.Close();
 
-						Image img = (Image)(new Bitmap(myIm, iWidth, iHeight));
+						img = (Image)(new Bitmap(myIm, iWidth, iHeight));
 						
 						// The copy keeps the original extension even when the format below
 						// differs, e.g. a PNG saved as "photo_me.jpg".
@@ -289,6 +290,13 @@ namespace ImageResizerTask
 					catch (Exception e)
 					{
 						System.Windows.Forms.MessageBox.Show("Error. Could not resize Image File." + e.ToString());
+					}
+					finally
+					{
+						if (img != null)
+							img.Dispose();
+						if (myIm != null)
+							myIm.Dispose();
 					}
 				}
 			}
