@@ -257,9 +257,8 @@ namespace ImageResizerTask
 
 						img = (Image)(new Bitmap(myIm, iWidth, iHeight));
 						
-						// The copy keeps the original extension even when the format below
-						// differs, e.g. a PNG saved as "photo_me.jpg".
-						string newEntry = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(args[i]), System.IO.Path.GetFileNameWithoutExtension(args[i]) + ssufix + System.IO.Path.GetExtension(args[i]));
+						// The extension is added below, once the format is known.
+						string newEntry = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(args[i]), System.IO.Path.GetFileNameWithoutExtension(args[i]) + ssufix);
 						
 						// JPEG is the fallback for any file type number outside 0 to 3.
 						System.Drawing.Imaging.ImageFormat format = System.Drawing.Imaging.ImageFormat.Jpeg;
@@ -280,6 +279,14 @@ namespace ImageResizerTask
 						{
 							format = System.Drawing.Imaging.ImageFormat.Bmp;
 						}
+						
+						// The copy keeps the original extension where it names the format; else it
+						// takes the format's own, e.g. a PNG saved as JPEG gives "photo_me.jpg".
+						string sext = System.IO.Path.GetExtension(args[i]);
+						string[] formatext = Array.Find(System.Drawing.Imaging.ImageCodecInfo.GetImageEncoders(), c => c.FormatID == format.Guid).FilenameExtension.ToLowerInvariant().Split(';');
+						if (Array.IndexOf(formatext, "*" + sext.ToLowerInvariant()) < 0)
+							sext = formatext[0].Substring(1);
+						newEntry += sext;
 						
 						// Image.FromFile keeps the source file locked until disposed; releasing it
 						// first lets a save onto the same path succeed when the suffix is empty.

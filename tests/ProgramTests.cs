@@ -88,15 +88,15 @@ namespace ImageResizerTask.Tests
 			MakeImage("pics/tall.bmp", 300, 600);
 			using (Process program = Start("pics/wide.png", "pics/tall.bmp"))
 				Finish(program);
-			Assert.Equal(new Size(1024, 768), ReadImage("pics/wide_me.png", "Jpeg"));
-			Assert.Equal(new Size(1024, 2048), ReadImage("pics/tall_me.bmp", "Jpeg"));
+			Assert.Equal(new Size(1024, 768), ReadImage("pics/wide_me.jpg", "Jpeg"));
+			Assert.Equal(new Size(1024, 2048), ReadImage("pics/tall_me.jpg", "Jpeg"));
 		}
 
 		[Theory]
 		[InlineData("ActiveSize=0;SmallRatio=False;SmallWidth=50;SmallHeight=70;SmallFileType=1;SmallSuffix=-tiny", "pics/photo-tiny.png", 50, 70, "Png")]
-		[InlineData("ActiveSize=2;BigWidth=;BigHeight=60;BigFileType=2", "pics/photo_la.png", 80, 60, "Gif")]
-		[InlineData("ActiveSize=1;MediumWidth=200;MediumFileType=3", "pics/photo_me.png", 200, 150, "Bmp")]
-		[InlineData("ActiveSize=0;SmallFileType=9", "pics/photo_sm.png", 800, 600, "Jpeg")]
+		[InlineData("ActiveSize=2;BigWidth=;BigHeight=60;BigFileType=2", "pics/photo_la.gif", 80, 60, "Gif")]
+		[InlineData("ActiveSize=1;MediumWidth=200;MediumFileType=3", "pics/photo_me.bmp", 200, 150, "Bmp")]
+		[InlineData("ActiveSize=0;SmallFileType=9", "pics/photo_sm.jpg", 800, 600, "Jpeg")]
 		public void PresetsComeFromTheSettings(string settings, string copy, int width, int height, string format)
 		{
 			Settings(settings);
@@ -113,10 +113,10 @@ namespace ImageResizerTask.Tests
 			MakeImage("pics/photo.png", 400, 300);
 			using (Process program = Start("pics/notes.png", "pics/photo.png"))
 			{
-				AnswerMessageBox(program, "pics/photo_me.png");
+				AnswerMessageBox(program, "pics/photo_me.jpg");
 				Finish(program);
 			}
-			Assert.Equal(new Size(1024, 768), ReadImage("pics/photo_me.png", "Jpeg"));
+			Assert.Equal(new Size(1024, 768), ReadImage("pics/photo_me.jpg", "Jpeg"));
 		}
 
 		[Fact]
@@ -126,7 +126,7 @@ namespace ImageResizerTask.Tests
 			MakeImage("pics/photo.png", 400, 300);
 			using (Process program = Start("pics/photo.png"))
 			{
-				AnswerMessageBox(program, "pics/photo_me.png");
+				AnswerMessageBox(program, "pics/photo_me.jpg");
 				Finish(program);
 			}
 			Assert.Equal(new[] { "photo.png" }, Directory.GetFiles(Path.Combine(dir, "pics")).Select(Path.GetFileName));
