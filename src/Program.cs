@@ -12,20 +12,20 @@ namespace ImageResizerTask
 	{
 		static void Main(string[] args)
 		{
-			string slarge = "";
-			string mlarge = "";
-			string llarge = "";
-			string ssmall = "";
-			string msmall = "";
-			string lsmall = "";
+			string swidthSmall = "";
+			string sheightSmall = "";
+			string swidthMedium = "";
+			string sheightMedium = "";
+			string swidthBig = "";
+			string sheightBig = "";
 
 			bool bkeepratioSmall = true , bkeepratioMedium = true , bkeepratioBig = true;
 			
 			int itypeSmall = -1, itypeMedium = -1, itypeBig = -1;
 			
-			string issuffix = "", imsuffix = "", ilsuffix = "";
+			string ssuffixSmall = "", ssuffixMedium = "", ssuffixBig = "";
 			
-			string actviechkdsize = "1";
+			string sactiveSize = "1";
 			
 			// Settings are read only when at least one path was given; with no arguments the
 			// program exits silently.
@@ -40,39 +40,39 @@ namespace ImageResizerTask
 				// null when the subkey does not exist.
 				if (rkey != null && rkey.GetValue("SmallWidth") != null)
 				{
-					slarge = rkey.GetValue("SmallWidth").ToString();
+					swidthSmall = rkey.GetValue("SmallWidth").ToString();
 				}
-				else slarge = "800";
+				else swidthSmall = "800";
 				
 				if (rkey != null && rkey.GetValue("SmallHeight") != null)
 				{
-					mlarge = rkey.GetValue("SmallHeight").ToString();
+					sheightSmall = rkey.GetValue("SmallHeight").ToString();
 				}
-				else mlarge = "600";
+				else sheightSmall = "600";
 				
 				if (rkey != null && rkey.GetValue("MediumWidth") != null)
 				{
-					llarge = rkey.GetValue("MediumWidth").ToString();
+					swidthMedium = rkey.GetValue("MediumWidth").ToString();
 				}
-				else llarge = "1024";
+				else swidthMedium = "1024";
 				
 				if (rkey != null && rkey.GetValue("MediumHeight") != null)
 				{
-					ssmall = rkey.GetValue("MediumHeight").ToString();
+					sheightMedium = rkey.GetValue("MediumHeight").ToString();
 				}
-				else ssmall = "768";
+				else sheightMedium = "768";
 				
 				if (rkey != null && rkey.GetValue("BigWidth") != null)
 				{
-					msmall = rkey.GetValue("BigWidth").ToString();
+					swidthBig = rkey.GetValue("BigWidth").ToString();
 				}
-				else msmall = "1280";
+				else swidthBig = "1280";
 				
 				if (rkey != null && rkey.GetValue("BigHeight") != null)
 				{
-					lsmall = rkey.GetValue("BigHeight").ToString();
+					sheightBig = rkey.GetValue("BigHeight").ToString();
 				}
-				else lsmall = "800";
+				else sheightBig = "800";
 				
 				
 				if (rkey != null && rkey.GetValue("SmallRatio") != null)
@@ -125,26 +125,26 @@ namespace ImageResizerTask
 				
 				if (rkey != null && rkey.GetValue("SmallSuffix") != null)
 				{
-					issuffix = rkey.GetValue("SmallSuffix").ToString();
+					ssuffixSmall = rkey.GetValue("SmallSuffix").ToString();
 				}
-				else issuffix = "_sm";
+				else ssuffixSmall = "_sm";
 				if (rkey != null && rkey.GetValue("MediumSuffix") != null)
 				{
-					imsuffix = rkey.GetValue("MediumSuffix").ToString();
+					ssuffixMedium = rkey.GetValue("MediumSuffix").ToString();
 				}
-				else imsuffix = "_me";
+				else ssuffixMedium = "_me";
 				if (rkey != null && rkey.GetValue("BigSuffix") != null)
 				{
-					ilsuffix = rkey.GetValue("BigSuffix").ToString();
+					ssuffixBig = rkey.GetValue("BigSuffix").ToString();
 				}
-				else ilsuffix = "_la";
+				else ssuffixBig = "_la";
 				
 				
 				if (rkey != null && rkey.GetValue("ActiveSize") != null)
 				{
-					actviechkdsize = rkey.GetValue("ActiveSize").ToString();
+					sactiveSize = rkey.GetValue("ActiveSize").ToString();
 				}
-				else actviechkdsize = "1";
+				else sactiveSize = "1";
 				
 				for (int i=0;i<=args.GetUpperBound(0);i++)
 				{
@@ -169,29 +169,29 @@ namespace ImageResizerTask
 						int iWidth = -1;
 						int iHeight = -1;
 						
-						string ssufix = "";
+						string ssuffix = "";
 						int itype = -1;
 
 						// ActiveSize picks the preset: "0" small, "1" medium, "2" big. Any other
 						// value leaves width and height at -1, so the Bitmap constructor below
 						// throws and the outer catch reports it.
-						if (actviechkdsize == "0")
+						if (sactiveSize == "0")
 						{
-							ssufix = issuffix;
+							ssuffix = ssuffixSmall;
 							itype = itypeSmall;
 							if (bkeepratioSmall==true)
 							{
-								if (slarge!="")
+								if (swidthSmall!="")
 								{
-									iWidth = Int32.Parse(slarge);
+									iWidth = Int32.Parse(swidthSmall);
 									// Integer math multiplies before dividing so precision is
 									// kept; e.g. width 800 on a 4000x3000 source gives
 									// 800*3000/4000 = 600. A very large product can overflow int.
 									iHeight = iWidth * isizeheight / isizewidth;
 								}
-								else if (mlarge!="")
+								else if (sheightSmall!="")
 								{
-									iHeight = Int32.Parse(mlarge);
+									iHeight = Int32.Parse(sheightSmall);
 									iWidth = iHeight * isizewidth / isizeheight;
 								}
 							}
@@ -199,55 +199,55 @@ namespace ImageResizerTask
 							{
 								// Without ratio both values are parsed, so an empty string here
 								// throws FormatException, caught below.
-								iWidth = Int32.Parse(slarge);
-								iHeight = Int32.Parse(mlarge);
+								iWidth = Int32.Parse(swidthSmall);
+								iHeight = Int32.Parse(sheightSmall);
 							}
 
 						}
-						else if (actviechkdsize == "1")
+						else if (sactiveSize == "1")
 						{
-							ssufix = imsuffix;
+							ssuffix = ssuffixMedium;
 							itype = itypeMedium;
 							if (bkeepratioMedium==true)
 							{
-								if (llarge!="")
+								if (swidthMedium!="")
 								{
-									iWidth = Int32.Parse(llarge);
+									iWidth = Int32.Parse(swidthMedium);
 									iHeight = iWidth * isizeheight / isizewidth;
 								}
-								else if (ssmall!="")
+								else if (sheightMedium!="")
 								{
-									iHeight = Int32.Parse(ssmall);
+									iHeight = Int32.Parse(sheightMedium);
 									iWidth = iHeight * isizewidth / isizeheight;
 								}
 							}
 							else
 							{
-								iWidth = Int32.Parse(llarge);
-								iHeight = Int32.Parse(ssmall);
+								iWidth = Int32.Parse(swidthMedium);
+								iHeight = Int32.Parse(sheightMedium);
 							}
 						}
-						else if (actviechkdsize == "2")
+						else if (sactiveSize == "2")
 						{
-							ssufix = ilsuffix;
+							ssuffix = ssuffixBig;
 							itype = itypeBig;
 							if (bkeepratioBig==true)
 							{
-								if (msmall!="")
+								if (swidthBig!="")
 								{
-									iWidth = Int32.Parse(msmall);
+									iWidth = Int32.Parse(swidthBig);
 									iHeight = iWidth * isizeheight / isizewidth;
 								}
-								else if (lsmall!="")
+								else if (sheightBig!="")
 								{
-									iHeight = Int32.Parse(lsmall);
+									iHeight = Int32.Parse(sheightBig);
 									iWidth = iHeight * isizewidth / isizeheight;
 								}
 							}
 							else
 							{
-								iWidth = Int32.Parse(msmall);
-								iHeight = Int32.Parse(lsmall);
+								iWidth = Int32.Parse(swidthBig);
+								iHeight = Int32.Parse(sheightBig);
 							}
 						}
 						// The key is closed inside the loop on the first file; later files only
@@ -258,7 +258,7 @@ namespace ImageResizerTask
 						img = (Image)(new Bitmap(myIm, iWidth, iHeight));
 						
 						// The extension is added below, once the format is known.
-						string newEntry = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(args[i]), System.IO.Path.GetFileNameWithoutExtension(args[i]) + ssufix);
+						string newEntry = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(args[i]), System.IO.Path.GetFileNameWithoutExtension(args[i]) + ssuffix);
 						
 						// JPEG is the fallback for any file type number outside 0 to 3.
 						System.Drawing.Imaging.ImageFormat format = System.Drawing.Imaging.ImageFormat.Jpeg;
