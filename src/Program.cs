@@ -1,9 +1,7 @@
 using System;
-using System.Windows;
 using System.Windows.Forms;
 using System.Drawing;
 using Microsoft.Win32;
-using System.Runtime;
 using System.IO;
 
 namespace ImageResizerTask
@@ -32,7 +30,6 @@ namespace ImageResizerTask
 			if (args.Length > 0 && args.GetUpperBound(0) >= 0)
 			{
 				RegistryKey rkey = Registry.CurrentUser;
-				string sw = "";
 				
 				rkey = rkey.OpenSubKey(@"SOFTWARE\belbenex Software\ImageResizerAndConverter", false);
 				
@@ -156,7 +153,7 @@ namespace ImageResizerTask
 						{
 							myIm = System.Drawing.Image.FromFile(args[i]);
 						}
-						catch (Exception eeead)
+						catch (Exception)
 						{
 							System.Windows.Forms.MessageBox.Show("The File " + args[i] + " is not an Image !");
 							// An unreadable file is reported and skipped; the rest of the
@@ -255,7 +252,7 @@ namespace ImageResizerTask
 						if (rkey != null)
 							rkey.Close();
 
-						img = (Image)(new Bitmap(myIm, iWidth, iHeight));
+						img = new Bitmap(myIm, iWidth, iHeight);
 						
 						// The extension is added below, once the format is known.
 						string newEntry = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(args[i]), System.IO.Path.GetFileNameWithoutExtension(args[i]) + ssuffix);
